@@ -179,6 +179,8 @@ namespace SuppressionMod
             _energy = 0f; _level = 0f; _kick = 0f; _pulse = 0f;
             _ringPeak = 0f;
             _cam = null; _fxCam = null; _listener = null; _lp = null;
+            // Off the old camera, so the sounds under the root still play before the new one is found.
+            if (_root != null) _root.transform.SetParent(null, false);
         }
 
         public static void Tick()

@@ -3,6 +3,9 @@ using BoneLib;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(SuppressionMod.Main), "Suppression", "1.0.0", "")]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
+
 namespace SuppressionMod
 {
     public class Main : MelonMod
