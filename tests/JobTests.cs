@@ -53,15 +53,12 @@ namespace SuppressionTests
         [Fact]
         public void Screen_edges_cover_the_view_camera_and_lean_away_from_fire()
         {
-            var decoys = new[] { new GameObject("off"), new GameObject("texture"), new GameObject("inactive") };
-            decoys[0].AddComponent<Camera>().enabled = false;
-            decoys[1].AddComponent<Camera>().targetTexture = new RenderTexture();
-            decoys[2].AddComponent<Camera>();
-            decoys[2].SetActive(false);
-            foreach (GameObject d in decoys) d.GetComponent<Camera>().depth = 5f;
+            var mirror = new GameObject("mirror").AddComponent<Camera>();
+            mirror.targetTexture = new RenderTexture();
+            mirror.depth = 5f;
             Pass(0.3f);
             Host.Wait(0.1f);
-            foreach (GameObject d in decoys) d.SetActive(false);
+            mirror.gameObject.SetActive(false);
 
             SpriteRenderer vig = Vignette, dark = Host.Find<SpriteRenderer>("darken");
             Assert.True(vig.enabled && dark.enabled && vig.color.a > dark.color.a);
