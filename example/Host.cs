@@ -34,6 +34,9 @@ namespace SuppressionHost
         public static T Find<T>(string name) where T : Component =>
             UnityEngine.Object.FindObjectsOfType<T>().FirstOrDefault(c => c.name == name);
 
+        public static AudioSource[] PlayingWhiz() =>
+            UnityEngine.Object.FindObjectsOfType<AudioSource>().Where(s => s.name.StartsWith("whiz") && s.isPlaying).ToArray();
+
         public void Wait(float seconds)
         {
             for (int i = (int)Math.Round(seconds * FrameRate); i > 0; i--)
@@ -99,7 +102,6 @@ namespace SuppressionHost
             Volume volume = Find<Volume>("Suppression_Volume");
             AudioLowPassFilter lp = Listener.GetComponent<AudioLowPassFilter>();
             AudioSource ring = Find<AudioSource>("ring"), heart = Find<AudioSource>("heart");
-            int whiz = UnityEngine.Object.FindObjectsOfType<AudioSource>().Count(s => s.name.StartsWith("whiz") && s.isPlaying);
             return "t=" + Time.unscaledTime.ToString("F2")
                 + " vignette=" + On(vig?.enabled) + " a=" + (vig?.color.a ?? 0f).ToString("F2")
                 + " darken=" + On(dark?.enabled) + " a=" + (dark?.color.a ?? 0f).ToString("F2")
@@ -107,7 +109,7 @@ namespace SuppressionHost
                 + " postprocessing=" + Camera.GetComponent<UniversalAdditionalCameraData>().renderPostProcessing.ToString().ToLowerInvariant()
                 + " lowpass=" + On(lp?.enabled) + " cutoff=" + (lp?.cutoffFrequency ?? 22000f).ToString("F0")
                 + " ring=" + On(ring?.isPlaying) + " ringvol=" + (ring?.volume ?? 0f).ToString("F3")
-                + " whiz=" + whiz + " heart=" + On(heart?.isPlaying);
+                + " whiz=" + PlayingWhiz().Length + " heart=" + On(heart?.isPlaying);
         }
 
         private static string On(bool? value) => value == true ? "on" : "off";

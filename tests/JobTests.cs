@@ -125,8 +125,8 @@ namespace SuppressionTests
             Pass(4f);
             Host.Wait(0.05f);
             Press("Suppression/Audio/Bullet whiz sounds", "toggle");
-            var playing = Object.FindObjectsOfType<AudioSource>().Where(s => s.name.StartsWith("whiz") && s.isPlaying).ToList();
-            Assert.Equal(2, playing.Count);
+            AudioSource[] playing = Host.PlayingWhiz();
+            Assert.Equal(2, playing.Length);
             AudioSource far = playing.Single(s => s.transform.position.x > 7.99f), near = playing.Single(s => s != far);
             Assert.Equal(0f, Vector3.Distance(new Vector3(8f, 1.6f, 0f), far.transform.position), 3);
             Assert.True(near.volume > far.volume);
