@@ -86,15 +86,15 @@ namespace SuppressionMod
             float speed = gun.muzzleVelocity;
             if (speed < 80f) speed = 400f;
 
-            Vector3 head_ = head.position;
-            Vector3 body = head_;
+            Vector3 headPos = head.position;
+            Vector3 body = headPos;
             Transform chest = Player.Chest;
             if (chest != null) body = chest.position;
 
             // Closest approach of either reference point to the bullet's line (forward rays only).
-            float tH = Vector3.Dot(head_ - muzzle, dirN);
+            float tH = Vector3.Dot(headPos - muzzle, dirN);
             float tB = Vector3.Dot(body - muzzle, dirN);
-            float missH = tH > 0.3f ? (head_ - (muzzle + dirN * tH)).magnitude : float.MaxValue;
+            float missH = tH > 0.3f ? (headPos - (muzzle + dirN * tH)).magnitude : float.MaxValue;
             float missB = tB > 0.3f ? (body - (muzzle + dirN * tB)).magnitude * 1.2f : float.MaxValue;
 
             float miss, tAlong;
@@ -121,7 +121,7 @@ namespace SuppressionMod
                 else if (hit.distance + 0.25f < tAlong - 0.4f)
                 {
                     blocked = true;
-                    miss = Vector3.Distance(head_, hit.point);
+                    miss = Vector3.Distance(headPos, hit.point);
                     tAlong = hit.distance + 0.25f;
                 }
             }
@@ -138,7 +138,7 @@ namespace SuppressionMod
 
             Vector3 impact = muzzle + dirN * Mathf.Max(0f, tAlong);
 
-            Vector3 toBullet = impact - head_;
+            Vector3 toBullet = impact - headPos;
             Transform cam = _cam != null ? _cam.transform : head;
             Vector2 dirV = new Vector2(Vector3.Dot(toBullet, cam.right), Vector3.Dot(toBullet, cam.up));
             if (dirV.sqrMagnitude > 1e-6f) dirV.Normalize();
