@@ -724,7 +724,7 @@ namespace SuppressionMod
         {
             var tex = new Texture2D(4, 4, TextureFormat.RGBA32, false);
             for (int y = 0; y < 4; y++)
-                for (int x = 0; x < 4; x++) tex.SetPixel(x, y, new Color(1f, 1f, 1f, 1f));
+                for (int x = 0; x < 4; x++) tex.SetPixel(x, y, Color.white);
             return FinishSprite(tex);
         }
 
