@@ -812,8 +812,8 @@ namespace SuppressionMod
                 float a = Mathf.Abs(s);
                 if (a > peak) peak = a;
             }
-            float kk = 0.85f / peak;
-            for (int i = 0; i < n; i++) d[i] *= kk;
+            float k = 0.85f / peak;
+            for (int i = 0; i < n; i++) d[i] *= k;
             var clip = AudioClip.Create("ss_whiz" + seed, n, 1, rate, false);
             clip.SetData(d, 0);
             clip.hideFlags = HideFlags.DontUnloadUnusedAsset;
