@@ -358,7 +358,7 @@ namespace SuppressionMod
         private static GameObject _volGo;
         private static Volume _volume;
         private static VolumeProfile _profile;
-        private static ColorAdjustments _ca;
+        private static ColorAdjustments _colorAdjust;
         private static DepthOfField _dof;
         private static ChromaticAberration _chroma;
         private static LensDistortion _lens;
@@ -382,7 +382,7 @@ namespace SuppressionMod
 
                 _profile = ScriptableObject.CreateInstance<VolumeProfile>();
                 _profile.hideFlags = HideFlags.DontUnloadUnusedAsset;
-                _ca = _profile.Add<ColorAdjustments>(false);
+                _colorAdjust = _profile.Add<ColorAdjustments>(false);
                 _dof = _profile.Add<DepthOfField>(false);
                 _chroma = _profile.Add<ChromaticAberration>(false);
                 _lens = _profile.Add<LensDistortion>(false);
@@ -466,11 +466,11 @@ namespace SuppressionMod
                 SetParam(_dof, "highQualitySampling", false);
             }
 
-            _ca.active = con > 0.01f || desat > 0.01f;
-            if (_ca.active)
+            _colorAdjust.active = con > 0.01f || desat > 0.01f;
+            if (_colorAdjust.active)
             {
-                SetParam(_ca, "contrast", con);
-                SetParam(_ca, "saturation", -desat);
+                SetParam(_colorAdjust, "contrast", con);
+                SetParam(_colorAdjust, "saturation", -desat);
             }
 
             _chroma.active = chr > 0.01f;
