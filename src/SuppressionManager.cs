@@ -622,14 +622,14 @@ namespace SuppressionMod
         }
 
         private static readonly List<AudioSource> _whizSources = new List<AudioSource>();
-        private static AudioClip[] _whiz;
+        private static AudioClip[] _whizClips;
         private static int _whizNext;
 
         private static void EnsureWhiz()
         {
-            if (_whiz != null) return;
+            if (_whizClips != null) return;
             EnsureRoot();
-            _whiz = new AudioClip[] { GenWhiz(1), GenWhiz(2), GenWhiz(3), GenWhiz(4) };
+            _whizClips = new AudioClip[] { GenWhiz(1), GenWhiz(2), GenWhiz(3), GenWhiz(4) };
             for (int i = 0; i < 6; i++)
             {
                 var go = new GameObject("whiz" + i);
@@ -656,7 +656,7 @@ namespace SuppressionMod
             float prox = Mathf.Clamp(1.1f - dist / Mathf.Max(1f, Settings.WhizDistance.Value), 0.15f, 1f);
             s.Stop();
             s.transform.position = point; // fixed at the closest point of the bullet's path
-            s.clip = _whiz[UnityEngine.Random.Range(0, _whiz.Length)];
+            s.clip = _whizClips[UnityEngine.Random.Range(0, _whizClips.Length)];
             s.pitch = UnityEngine.Random.Range(0.92f, 1.12f);
             s.volume = Mathf.Clamp01(Settings.Whiz.Value * prox);
             s.Play();
