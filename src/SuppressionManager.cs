@@ -276,20 +276,17 @@ namespace SuppressionMod
 
             EnsureRoot();
 
-            Sprite sVig = MakeVignetteSprite(128);
-            Sprite sSolid = MakeSolidSprite();
-
             var vigGo = new GameObject("vignette") { layer = 2 };
             vigGo.transform.SetParent(_root.transform, false);
             _vig = vigGo.AddComponent<SpriteRenderer>();
-            _vig.sprite = sVig;
+            _vig.sprite = MakeVignetteSprite(128);
             _vig.sortingOrder = 30001;
             _vig.enabled = false;
 
             var darkGo = new GameObject("darken") { layer = 2 };
             darkGo.transform.SetParent(_root.transform, false);
             _dark = darkGo.AddComponent<SpriteRenderer>();
-            _dark.sprite = sSolid;
+            _dark.sprite = MakeSolidSprite();
             _dark.sortingOrder = 30000;
             _dark.enabled = false;
         }
